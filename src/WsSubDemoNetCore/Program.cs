@@ -8,19 +8,19 @@ namespace WsSubDemoNetCore
     {
         private static void Main(string[] args)
         {
-            string token = "xxx";
-            string hostip = "xxx.com";
-            int port = 10004;
-            string fields = "";
-            string symbols = "EURUSD";
-            string routs = "";
-            string markets = "";
+            string token = args.Length > 0 ? args[0] : "xxx";
+            string hostip = args.Length > 1 ? args[1] : "xxx.com";
+            int port = args.Length > 2 ? int.Parse(args[2]) : 10004;
+            string fields = args.Length > 3 ? args[3] : "";
+            string symbols = args.Length > 4 ? args[4] : "EURUSD";
+            string routs = args.Length > 5 ? args[5] : "";
+            string markets = args.Length > 6 ? args[6] : "";
             WSClient _ws = new WSClient();
             //裸行情测试10004，增值行情测试10005
             _ws.Init(2000, token, hostip, port, fields, symbols, routs, markets);
 
             //支持Redis支持方便获取数据
-            RedisServer = "";
+            RedisServer = args.Length > 7 ? args[7] : "";
 
             _ws.Start(new EventMapCallback(Callback), true);
             string maskedToken = token.Length > 4 ? token.Substring(0, 4) + "***" : "***";

@@ -43,6 +43,33 @@ namespace WsSubDemoNetCore
     }
 
     /// <summary>
+    /// 推送的行情
+    /// </summary>
+    public class Data : Ret
+    {
+        /// <summary>
+        /// 市场
+        /// </summary>
+        public string M { get; set; }
+        /// <summary>
+        /// 合约
+        /// </summary>
+        public string S { get; set; }
+        /// <summary>
+        /// 代码
+        /// </summary>
+        public string C { get; set; }
+
+        /// <summary>
+        /// 完整代码 M+S+C,与/sub/订阅的代码相同
+        /// </summary>
+        public string FullSymbol()
+        {
+            return M + S + C;
+        }
+    }
+
+    /// <summary>
     /// send msg
     /// </summary>
     public delegate void EventMapCallback(string msg);
