@@ -131,7 +131,7 @@ app.Map("/connect/json/{tok}", async (HttpContext http, string tok) =>
             WebSocketReceiveResult result;
             do
             {
-                result = await ws.ReceiveAsync(buffer, default);
+                result = await ws.ReceiveAsync(buffer, app.Lifetime.ApplicationStopping);
                 message.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
             if (result.MessageType == WebSocketMessageType.Close)
@@ -141,9 +141,9 @@ app.Map("/connect/json/{tok}", async (HttpContext http, string tok) =>
             await Handle(Encoding.UTF8.GetString(message.ToArray()));
         }
     }
-    catch (WebSocketException)
+    catch (Exception e) when (e is WebSocketException || e is OperationCanceledException)
     {
-        // the client went away
+        // the client went away, or the feed stops
     }
     closed.Cancel();
     await pushing.ContinueWith(_ => { });
