@@ -41,8 +41,6 @@ namespace ServiceStack.Redis
                     var options = ConfigurationOptions.Parse(_host);
                     options.ConnectTimeout = ConnectTimeout;
                     options.SyncTimeout = Math.Max(SocketSendTimeout, SocketReceiveTimeout);
-                    // its own socket threads, as a blocking client needs none of the caller's thread pool
-                    options.SocketManager = SocketManager.Shared;
                     _connection = ConnectionMultiplexer.Connect(options);
                 }
             }

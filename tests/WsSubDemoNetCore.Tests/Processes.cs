@@ -24,6 +24,8 @@ namespace WsSubDemoNetCore.Tests
 
         private Run(string dll, params object[] args)
         {
+            // the clients the tests run in this process each keep pool threads asleep
+            ThreadPool.SetMinThreads(64, 64);
             var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (var arg in args)
