@@ -15,18 +15,13 @@ namespace WsSubDemoNetCore.Tests
             return client;
         }
 
-        private static bool IsQuote(string msg, string code)
-        {
-            return msg.StartsWith("{\"Cmd\":\"rm\"") && msg.Contains($"\"C\":\"{code}\"");
-        }
-
         [Fact]
         public void ConnectSendsFieldsAndEachSubscription()
         {
             using var feed = Run.Feed(out var port);
             var received = new ConcurrentQueue<string>();
             using var client = Start(port, Run.Token, "1", "SH600128", "FUTURE", "SZ", received);
-            Run.Until(() => new[] { "600128", "2002", "000001" }.All(code => received.Any(m => IsQuote(m, code))));
+            Run.Until(() => new[] { "600128", "2002", "000001" }.All(code => received.Any(m => Run.IsQuote(m, code))));
             var fieldsOnly = new[] { "Cmd", "Code", "M", "S", "C", "P" };
             Assert.All(received.Where(m => m.Contains("\"rm\"")), m => Assert.Equal(fieldsOnly, Regex.Matches(m, "\"(\\w+)\":").Select(f => f.Groups[1].Value)));
         }
@@ -47,7 +42,7 @@ namespace WsSubDemoNetCore.Tests
             var disposed = new ConcurrentQueue<string>();
             using var first = Start(port, Run.Token, "", "EURUSD", "", "", unsubscribed);
             var second = Start(port, Run.Token, "", "GBPUSD", "", "", disposed);
-            Run.Until(() => unsubscribed.Any(m => IsQuote(m, "EURUSD")) && disposed.Any(m => IsQuote(m, "GBPUSD")));
+            Run.Until(() => unsubscribed.Any(m => Run.IsQuote(m, "EURUSD")) && disposed.Any(m => Run.IsQuote(m, "GBPUSD")));
             first.UnSub();
             second.Dispose();
             Run.Until(() => unsubscribed.Any(m => m.StartsWith("{\"Cmd\":\"unsub\"")));

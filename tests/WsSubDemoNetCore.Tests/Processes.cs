@@ -58,9 +58,14 @@ namespace WsSubDemoNetCore.Tests
             return new Run("WsSubDemoNetCore.dll", Token, "127.0.0.1", port, "", symbols, "", "", redis);
         }
 
+        public static bool IsQuote(string line, string code)
+        {
+            return line.StartsWith("{\"Cmd\":\"rm\"") && line.Contains($"\"C\":\"{code}\"");
+        }
+
         public bool Printed(string code)
         {
-            return Lines.Any(l => l.StartsWith("{\"Cmd\":\"rm\"") && l.Contains($"\"C\":\"{code}\""));
+            return Lines.Any(l => IsQuote(l, code));
         }
 
         public string Log => LogOf(_process.Id);
