@@ -593,6 +593,7 @@ namespace WsSubDemoNetCore
                     }
                     if (_lstheartbeat != 0 && _lstheartbeat < CurrentTimeTicks() - 20)
                     {
+                        Release(false);//心跳超时,连接虽显示Open也需断开重连
                         reconnect();
                     }
                 }

@@ -129,6 +129,14 @@ namespace WsSubDemoNetCore.Tests
             using var restarted = Run.Feed(port);
             program.Lines.Clear();
             Run.Until(() => program.Printed("EURUSD"), 40);
+            // a feed that stops answering while the link still reports Open is left and connected again
+            Thread.Sleep(13000);
+            restarted.Signal("STOP");
+            var subs = Regex.Matches(program.Log, "ws subs").Count;
+            var tries = Regex.Matches(program.Log, "ws reconnect").Count;
+            Run.Until(() => Regex.Matches(program.Log, "ws reconnect").Count > tries, 40);
+            restarted.Signal("CONT");
+            Run.Until(() => Regex.Matches(program.Log, "ws subs").Count > subs);
         }
 
         [Fact]

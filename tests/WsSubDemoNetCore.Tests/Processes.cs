@@ -68,6 +68,11 @@ namespace WsSubDemoNetCore.Tests
             return Lines.Any(l => IsQuote(l, code));
         }
 
+        public void Signal(string signal)
+        {
+            Process.Start("kill", $"-{signal} {_process.Id}").WaitForExit();
+        }
+
         public string Log => LogOf(_process.Id);
 
         public static string LogOf(int processId)
