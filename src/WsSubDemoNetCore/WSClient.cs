@@ -140,18 +140,18 @@ namespace WsSubDemoNetCore
     {
         public PooledRedisClientManager PooledClientManager { get; set; }
 
-        public RedisOutObj(string server, int writepoosize = 10, int readpoolsize = 10, int db = 0)
+        public RedisOutObj(string server, int writepoolsize = 10, int readpoolsize = 10, int db = 0)
         {
             //Create Config
             var config = new RedisClientManagerConfig
             {
                 AutoStart = true,
-                MaxWritePoolSize = writepoosize,//write pool max size
-                MaxReadPoolSize = readpoolsize,//redisSingle pool max size
+                MaxWritePoolSize = writepoolsize,//write pool max size
+                MaxReadPoolSize = readpoolsize,//read pool max size
                 DefaultDb = db
             };
 
-            //Create Connection foreach redisSingle and write server
+            //Create Connection foreach read and write server
             PooledClientManager = new PooledRedisClientManager(new string[] { server }, new string[] { server }, config)
             {
                 //connect timeout
