@@ -591,7 +591,7 @@ namespace WsSubDemoNetCore
                         Thread.Sleep(10 * 1000);
                         continue;
                     }
-                    if (_lstheartbeat != 0 && _lstheartbeat < CurrentTimeTicks() - 20)
+                    if (_lstheartbeat != 0 && _lstheartbeat < CurrentTimeSeconds() - 20)
                     {
                         Release(false);//心跳超时,连接虽显示Open也需断开重连
                         reconnect();
@@ -711,7 +711,7 @@ namespace WsSubDemoNetCore
                                 case "ping":{
                                     if(ret.Code == 0)
                                     {
-                                        _lstheartbeat = CurrentTimeTicks();
+                                        _lstheartbeat = CurrentTimeSeconds();
                                     }
                                 }
                                 break;
@@ -770,7 +770,7 @@ namespace WsSubDemoNetCore
         /// 获取时间戳(小于Javascript)
         /// </summary>
         /// <returns></returns>
-        private long CurrentTimeTicks()
+        private long CurrentTimeSeconds()
         {
             DateTime curTimeTicks = DateTime.Now;
             long ticks = curTimeTicks.Ticks;
