@@ -540,7 +540,7 @@ namespace WsSubDemoNetCore
                 var vals = _symbols.Split(',');
                 foreach (var item in vals)
                 {
-                    sendCmd(string.Format("/reqk/{0},{1},10", item.ToString(), period));
+                    sendCmd(string.Format("/reqk/{0},{1},10", item, period));
                 }
             }
         }
